@@ -826,11 +826,15 @@ namespace BTFlasher
             do
             {
                 data[0] = 0;
+                messageLength = 9999;
 
                 do
                 {
                     try
                     {
+                        // Each byte is read into data[0] until it is SOH, so a new frame always
+                        // starts there.
+                        bytesRead = 0;
                         int numRead = p.Read(data, bytesRead, 1);
                         bytesRead += numRead;
                     }
