@@ -464,7 +464,7 @@ namespace BTFlasher
             try
             {
                 // Does nothing when there is no open port; close errors are swallowed.
-                if (port == null || port == null || port.IsOpen != true)
+                if (port == null || port.IsOpen != true)
                     return;
 
                 port.Close();
@@ -587,7 +587,6 @@ namespace BTFlasher
         byte[] CreateSetMessage(byte command, byte[] data)
         {
             int checksum = 0;
-            byte[] length = new byte[2];
             int tempLength = MESSAGE_OVERHEAD_SIZE;
 
             if (data != null)
@@ -652,7 +651,6 @@ namespace BTFlasher
         byte[] CreateGetMessage(byte command)
         {
             int checksum = 0;
-            byte[] length = new byte[2];
             int tempLength = MESSAGE_OVERHEAD_SIZE;
             int messageLength = tempLength - 3;
             byte[] message = new byte[tempLength];
