@@ -600,7 +600,7 @@ namespace BTFlasher
             message[0] = SOH;
             message[1] = (byte)(messageLength & 0xFF);
             message[2] = (byte)((messageLength >> 8) & 0xFF);
-            message[3] = command;
+            message[COMMAND_POSITION] = command;
             message[4] = WRITE_COMMAND;
 
             Array.Copy(NETWORK_ID, 0, message, 5, NETWORK_ID.Length);
@@ -658,7 +658,7 @@ namespace BTFlasher
             message[0] = SOH;
             message[1] = (byte)(messageLength & 255);
             message[2] = (byte)((messageLength >> 8) & 255);
-            message[3] = command;
+            message[COMMAND_POSITION] = command;
             message[4] = READ_COMMAND;
 
             Array.Copy(NETWORK_ID, 0, message, 5, NETWORK_ID.Length);
@@ -864,7 +864,7 @@ namespace BTFlasher
                         messageLength = (int)((data[1] & 0xFF) | ((data[2] & 0xFF) << 8));
                 }
             }
-            while (data[3] != command);
+            while (data[COMMAND_POSITION] != command);
 
             byte[] returnArray = new byte[bytesRead];
 
