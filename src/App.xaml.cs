@@ -699,7 +699,7 @@ namespace BTFlasher
             if (rxdata != null && rxdata.Length == 2)
             {
                 result = (UInt16)rxdata[0];
-                result = (UInt16)(((int?)result) | (UInt16)(rxdata[1] << 8));
+                result = (UInt16)(result | (rxdata[1] << 8));
             }
             return result;
         }
@@ -861,7 +861,7 @@ namespace BTFlasher
                     bytesRead += numRead;
 
                     if (bytesRead >= 3)
-                        messageLength = (int)((data[1] & 0xFF) | ((data[2] & 0xFF) << 8));
+                        messageLength = (data[1] & 0xFF) | ((data[2] & 0xFF) << 8);
                 }
             }
             while (data[COMMAND_POSITION] != command);
@@ -1105,7 +1105,7 @@ namespace BTFlasher
                                 // the next 5% mark. With 200 records, record 11 gives 5.5% and
                                 // prints "%5", and the threshold then becomes 10, so at most one
                                 // line is printed per record.
-                                lineCalc = (float)(++successiveLines) / (float)numberOfLines * 100;
+                                lineCalc = (float)(++successiveLines) / numberOfLines * 100;
                                 if (lineCalc > percent)
                                 {
                                     percent = percent + 5;
