@@ -280,7 +280,7 @@ namespace BTFlasher
         /// otherwise are skipped without output. Each probe port is closed again before the next
         /// one.
         /// </summary>
-        List<MonitorInfo> Get1031PortsFromList(List<string> portsToTry, bool suppressProbeOutput)
+        List<MonitorInfo> Get1031PortsFromList(List<string> portsToTry, bool isAllMode)
         {
             List<MonitorInfo> list = new List<MonitorInfo>();
             byte[] buf = new byte[256];
@@ -309,7 +309,7 @@ namespace BTFlasher
                         list.Add(new MonitorInfo(pn, sn));
                         // In all mode, each line names the port and serial so parallel logs can be
                         // matched to units.
-                        if (suppressProbeOutput)
+                        if (isAllMode)
                             Console.WriteLine("OK: " + pn + (String.IsNullOrEmpty(sn) ? " " + "<unknown>" : " " + sn));
                         else
                             Console.WriteLine("OK: 1031");
@@ -326,7 +326,7 @@ namespace BTFlasher
                         {
                             string sn = GetSerialNumber(sp);
                             list.Add(new MonitorInfo(pn, sn));
-                            if (suppressProbeOutput)
+                            if (isAllMode)
                                 Console.WriteLine("OK: " + pn + (String.IsNullOrEmpty(sn) ? " " + "<unknown>" : " " + sn));
                             else
                                 Console.WriteLine("OK: " + pn + " " + "1031");
