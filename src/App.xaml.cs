@@ -8,8 +8,6 @@ using System.Linq;
 using System.Windows;
 using Microsoft.Win32;
 using System.Threading;
-using System.Windows.Media.Media3D;
-using System.Windows.Controls;
 
 namespace BTFlasher
 {

@@ -32,10 +32,10 @@ namespace BTFlasher
 
             // Pipe Console output to a log file in %TEMP%\BTFlasher
             string logDir = Path.Combine(Path.GetTempPath(), "BTFlasher");
-            System.IO.Directory.CreateDirectory(logDir);
+            Directory.CreateDirectory(logDir);
             // The file name has one-second resolution; two launches in the same second append to
             // the same file, because the writer opens in append mode.
-            logPath = Path.Combine(logDir, string.Format("BTFlasher_{0:yyyyMMdd_HHmmss}.log", System.DateTime.Now));
+            logPath = Path.Combine(logDir, string.Format("BTFlasher_{0:yyyyMMdd_HHmmss}.log", DateTime.Now));
             // AutoFlush keeps the log complete if the process exits without disposing the writer.
             logWriter = new StreamWriter(logPath, true) { AutoFlush = true };
             Console.SetOut(new TeeTextWriter(Console.Out, logWriter));
