@@ -1021,9 +1021,9 @@ namespace BTFlasher
                     Console.WriteLine("OK: " + progressLabel + " " + "%0");
                 lastAddress = 0;
 
-                foreach (string upgradeFilename1 in upgradeFilenames)
+                foreach (string upgradeFilename in upgradeFilenames)
                 {
-                using (StreamReader sr = new StreamReader(upgradeFilename1))
+                using (StreamReader sr = new StreamReader(upgradeFilename))
                 {
                     while ((line = sr.ReadLine()) != null)
                     {
