@@ -805,7 +805,7 @@ namespace BTFlasher
         /// Reads one frame for the given command and returns it whole, header and checksum
         /// included. Frames with another command byte are passed over. Any read failure, including
         /// the port's read timeout, returns null, so the timeout set on the port bounds how long a
-        /// caller waits.
+        /// caller waits. A length field too large for the 256-byte buffer also returns null.
         /// </summary>
         byte[] GetMessage(SerialPort p, byte command)
         {
@@ -859,7 +859,12 @@ namespace BTFlasher
                     bytesRead += numRead;
 
                     if (bytesRead >= 3)
+                    {
                         messageLength = (data[1] & 0xFF) | ((data[2] & 0xFF) << 8);
+                        // A frame longer than the buffer could never be read whole.
+                        if (messageLength + 3 > recDataBufSize)
+                            return null;
+                    }
                 }
             }
             while (data[COMMAND_POSITION] != command);
