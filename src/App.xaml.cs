@@ -1101,8 +1101,16 @@ namespace BTFlasher
                                     return false;
                                 }
                                 // Waits for the device's reply with the same command before the
-                                // next record, which paces the stream to the device.
-                                SendSetMessage(p, commandBluetoothWriteFlash, param);
+                                // next record, which paces the stream to the device. A write that
+                                // fails or gets no reply ends the run, so no record is lost.
+                                if (SendSetMessage(p, commandBluetoothWriteFlash, param) == null)
+                                {
+                                    if (String.IsNullOrEmpty(progressLabel))
+                                        Console.WriteLine("ERR: Write failed at 0x" + address.ToString("X8"));
+                                    else
+                                        Console.WriteLine("ERR: " + progressLabel + " write failed at 0x" + address.ToString("X8"));
+                                    return false;
+                                }
                                 // numberOfLines is at least 1 here, because this record was
                                 // counted in the first pass. Progress prints each time it passes
                                 // the next 5% mark. With 200 records, record 11 gives 5.5% and
