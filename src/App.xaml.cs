@@ -1142,6 +1142,13 @@ namespace BTFlasher
                 Console.WriteLine("ERR: " + "Missing Files : " + ex.Message);
                 retOk = false;
             }
+            catch (Exception ex)
+            {
+                // A bad hex digit, an oversize record or a missing directory fails the run the
+                // same way, so the caller still turns program mode off.
+                Console.WriteLine("ERR: " + ex.Message);
+                retOk = false;
+            }
             return retOk;
         }
     }
